@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
-using LargeFileDownloaderLib;
+using LargeFileDownloader;
 using SimpleJSON;
 using TMPro;
 
