@@ -187,9 +187,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
         bool awoken;

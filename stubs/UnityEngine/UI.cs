@@ -81,7 +81,7 @@ namespace TMPro
 {
     using UnityEngine;
 
-    public enum TextAlignmentOptions { Left = 257, Center = 514, Right = 516 }
+    public enum TextAlignmentOptions { Center = 514 }
 
     public class TMP_Text : MonoBehaviour
     {
