@@ -89,7 +89,8 @@ public static class Host
         }
     }
 
-    static IEnumerable<GameObject> Objects(bool activeOnly)
+    // The scene's objects in screen order, all or only the active ones.
+    public static IEnumerable<GameObject> Objects(bool activeOnly)
     {
         var stack = new Stack<GameObject>(Engine.RootObjects.Reverse());
         while (stack.Count > 0)

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -94,13 +93,7 @@ public sealed class AppRun : IDisposable
         Until(() => AppController.Instance.appPlatformItems[0].downloadProgress > 0);
     }
 
-    // Every object of the scene, shown or not.
-    public static IEnumerable<GameObject> Objects() => Engine.RootObjects.SelectMany(Tree);
-
-    static IEnumerable<GameObject> Tree(GameObject go) =>
-        new[] { go }.Concat(Enumerable.Range(0, go.transform.childCount).SelectMany(i => Tree(go.transform.GetChild(i).gameObject)));
-
-    public static string Text(string name) => Objects().First(o => o.name == name).GetComponent<TMP_Text>().text;
+    public static string Text(string name) => Host.Objects(false).First(o => o.name == name).GetComponent<TMP_Text>().text;
 
     public void Dispose()
     {

@@ -235,7 +235,7 @@ public class JobTests
         Assert.Empty(AppController.Instance.apps);
         Assert.Empty(AppController.Instance.appPlatformItems);
         Assert.Empty(UIController.Instance.appGridItems);
-        Assert.DoesNotContain(AppRun.Objects(), o => o.name == "Tab(Clone)");
+        Assert.DoesNotContain(Host.Objects(false), o => o.name == "Tab(Clone)");
         Assert.Equal("Loading...", AppRun.Text("Loading"));
     }
 

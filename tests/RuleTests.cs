@@ -49,9 +49,10 @@ public class RuleTests
 
         app.Do("click Install", "key escape");
         app.Until(() => AppController.Instance.appPlatformItems[0].downloadProgress > 0);
+        AndroidDevice.InstalledPackages["com.acme.forklift"] = "1.1.0"; // a download comes before an installed version
         app.Open(1);
         Assert.Contains("ProgressText \"Downloading...\"", app.Screen);
-        Assert.Contains("Stop (button)", app.Screen);
+        Assert.DoesNotContain("Launch (button)", app.Screen);
     }
 
     [Fact]
