@@ -580,8 +580,8 @@ public class AppController : MonoBehaviour
 
             // create file object
             AndroidJavaObject fileObject = new AndroidJavaObject("java.io.File", fileLocation);
-            // convert to URI
-            AndroidJavaObject uriObject = uriClass.CallStatic<AndroidJavaObject>("fromFile", fileObject);
+            // convert to a content URI of the app's file provider, which the installer may read
+            AndroidJavaObject uriObject = new AndroidJavaClass("androidx.core.content.FileProvider").CallStatic<AndroidJavaObject>("getUriForFile", ca, ca.Call<string>("getPackageName") + ".fileprovider", fileObject);
 
             // set intent
             AndroidJavaObject intentObject = new AndroidJavaObject("android.content.Intent", ACTION_VIEW);

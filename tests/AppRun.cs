@@ -45,6 +45,8 @@ public sealed class AppRun : IDisposable
     public string Screen => Host.Screen();
     public string Output => output.ToString();
     public string Apk(int itemId) => Path.Combine(DataPath, "alice", "app_platform_items", itemId + ".apk");
+    // The same file as the app's file provider shares it with the installer.
+    public static string ApkUri(int itemId) => "content://" + AndroidDevice.PackageName + ".fileprovider/external_files/alice/app_platform_items/" + itemId + ".apk";
 
     public void Valid(int appId, string user = "alice") => Server.SetLicenceEnd(user, appId, ValidUntil);
 

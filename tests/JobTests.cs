@@ -152,7 +152,7 @@ public class JobTests
         app.Shows("ProgressText \"Building");
         app.Until(() => app.Output.Contains("startActivity"));
 
-        Assert.Contains("startActivity: Intent { act=android.intent.action.VIEW data=file://" + app.Apk(12)
+        Assert.Contains("startActivity: Intent { act=android.intent.action.VIEW data=" + AppRun.ApkUri(12)
             + " type=application/vnd.android.package-archive flags=0x10000001 }", app.Output);
         Assert.Equal(1500000, new FileInfo(app.Apk(12)).Length);
         Assert.DoesNotContain("AppDetail", app.Screen);
@@ -216,7 +216,7 @@ public class JobTests
         Assert.Contains("LinkText \"Download from link\"", app.Screen);
         app.Do("click Link");
         app.Until(() => app.Output.Contains("startActivity"));
-        Assert.Contains("data=file://" + app.Apk(14) + " type=application/vnd.android.package-archive", app.Output);
+        Assert.Contains("data=" + AppRun.ApkUri(14) + " type=application/vnd.android.package-archive", app.Output);
     }
 
     [Fact]

@@ -10,6 +10,8 @@ namespace UnityEngine
     public static class AndroidDevice
     {
         public static string Serial = "STANDIN0001";
+        // The app's own package name.
+        public static string PackageName = "com.example.appstoreclient";
         // Package name to installed version.
         public static readonly Dictionary<string, string> InstalledPackages = new Dictionary<string, string>();
     }
@@ -48,6 +50,8 @@ namespace UnityEngine
             {
                 case "android.app.Activity.getPackageManager":
                     return new AndroidJavaObject("android.content.pm.PackageManager");
+                case "android.app.Activity.getPackageName":
+                    return AndroidDevice.PackageName;
                 case "android.app.Activity.startActivity":
                     Console.WriteLine("startActivity: " + args[0]);
                     return null;
@@ -118,8 +122,10 @@ namespace UnityEngine
 
         public T CallStatic<T>(string methodName, params object[] args)
         {
-            if (className + "." + methodName == "android.net.Uri.fromFile")
-                return (T)(object)Uri("file://" + ((AndroidJavaObject)args[0]).Get<string>("path"));
+            // The app's provider shares the files folder (Application.persistentDataPath) as external_files.
+            if (className + "." + methodName == "androidx.core.content.FileProvider.getUriForFile")
+                return (T)(object)Uri("content://" + args[1] + "/external_files/"
+                    + System.IO.Path.GetRelativePath(Application.persistentDataPath, ((AndroidJavaObject)args[2]).Get<string>("path")));
             throw new AndroidJavaException("java.lang.NoSuchMethodError: " + className + "." + methodName);
         }
     }
