@@ -170,7 +170,7 @@ public class AppController : MonoBehaviour
             }
             
             // Determine file path
-            string iconFilePath = Path.Combine(platformDirectory, "icon." + iconUrl.Split('.').Last());
+            string iconFilePath = Path.Combine(platformDirectory, "icon." + iconUrl?.Split('.').Last());
             newPlatformType.iconFile = iconFilePath;
 
             // Add icon
@@ -293,7 +293,7 @@ public class AppController : MonoBehaviour
             }
             
             // Determine file path
-            string iconFilePath = Path.Combine(appDirectory, "icon." + iconUrl.Split('.').Last());
+            string iconFilePath = Path.Combine(appDirectory, "icon." + iconUrl?.Split('.').Last());
             newApp.iconFile = iconFilePath;
 
             // Add icon

@@ -61,7 +61,8 @@ public class JobTests
 
         string screen = app.Screen;
         Assert.Matches("Title \"Android\"(.|\n)*Title \"Other\"", screen);
-        Assert.Equal(new[] { "Forklift Safety", "Safety Handbook", "Fire Drill" },
+        Assert.Equal(new[] { "Android", "Gear VR", "iOS" }, AppController.Instance.platformTypes.Select(p => p.name)); // iOS has no icon
+        Assert.Equal(new[] { "Forklift Safety", "Safety Handbook", "Fire Drill" }, // Fire Drill has no icon
             UIController.Instance.appGridItems.Select(i => i.transform.GetChild(1).GetComponent<TMP_Text>().text));
         Assert.Matches("RefreshTime \"Last refreshed at \\d\\d:\\d\\d on \\d\\d/\\d\\d/\\d{4}\"", screen);
         Assert.Equal(app.Server.BaseUrl + "/xapi/", PlayerPrefs.GetString("endpointURL"));

@@ -192,7 +192,8 @@ namespace Server
             else Send(context, 404, "text/plain", "Not found");
         }
 
-        string Absolute(string path) => string.IsNullOrEmpty(path) ? string.Empty : BaseUrl + path;
+        // An icon that the data leaves out (null) stays null; an empty url stays empty.
+        string Absolute(string path) => string.IsNullOrEmpty(path) ? path : BaseUrl + path;
 
         // Icons are one blank placeholder; an APK's bytes are made here, as many as the data says.
         bool FindFile(string path, out byte[] file, out bool apk)

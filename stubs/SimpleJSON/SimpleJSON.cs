@@ -31,7 +31,8 @@ namespace SimpleJSON
         public string Value => node is JsonValue v && v.GetValueKind() == JsonValueKind.String ? v.GetValue<string>()
             : node?.ToJsonString() ?? "null";
 
-        public static implicit operator string(JSONNode n) => n?.Value;
+        // null for a missing key or a JSON null.
+        public static implicit operator string(JSONNode n) => n?.node == null ? null : n.Value;
         public static implicit operator JSONNode(string s) => Wrap(JsonValue.Create(s));
 
         public override string ToString() => node?.ToJsonString() ?? "null";
