@@ -78,7 +78,7 @@ public class APKDownloader : MonoBehaviour
         string fileUrl = e.fileURL.ToString();
         AppPlatformItem appPlatformItem = null;
         downloadsInQueue.TryGetValue(fileUrl, out appPlatformItem);
-        if (e.progress != 100)
+        if (e.progress != 100 && e.status != DownloadStatus.CANCEL)
         {
             e.status = DownloadStatus.IN_PROGRESS;
         }

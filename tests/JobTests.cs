@@ -174,6 +174,7 @@ public class JobTests
         app.Shows("InstallText \"Install\"");
 
         Host.RunFrames(1);
+        Assert.DoesNotContain("ErrorPopup", app.Screen);
         Assert.Equal(0, APKDownloader.Instance.Downloader.ItemsInQueue);
         Assert.True(new FileInfo(app.Apk(11)).Length < 1500000);
         Assert.DoesNotContain("startActivity", app.Output);
