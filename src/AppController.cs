@@ -149,6 +149,7 @@ public class AppController : MonoBehaviour
                 emptyResponse = true;
             } else {
                 Debug.Log("Warning: No response and previous response not cached");
+                getPlatformsInProgress = false;
                 yield break;
             }
         }
@@ -188,9 +189,14 @@ public class AppController : MonoBehaviour
                         Directory.CreateDirectory(platformDirectory);
                     }
 
-                    File.WriteAllBytes(iconFilePath, iconWWW.bytes);
+                    if (iconWWW.error == null) {
+                        File.WriteAllBytes(iconFilePath, iconWWW.bytes);
 
-                    iconTexture = iconWWW.texture;
+                        iconTexture = iconWWW.texture;
+                    } else {
+                        iconTexture = UIController.Instance.notLoadedTexture;
+                    }
+                    iconWWW.Dispose();
                 }
             } else if (File.Exists(iconFilePath) && File.ReadAllBytes(iconFilePath).Count() > 0) {
                 iconTexture.LoadImage(File.ReadAllBytes(iconFilePath));
@@ -264,6 +270,7 @@ public class AppController : MonoBehaviour
                 emptyResponse = true;
             } else {
                 Debug.Log("Warning: No response and previous response not cached");
+                getLicencedAppsInProgress = false;
                 yield break;
             }
         }
@@ -305,9 +312,14 @@ public class AppController : MonoBehaviour
                     // Download icon and save to file
                     WWW iconWWW = new WWW(iconUrl);
                     yield return iconWWW;
-                    File.WriteAllBytes(iconFilePath, iconWWW.bytes);
+                    if (iconWWW.error == null) {
+                        File.WriteAllBytes(iconFilePath, iconWWW.bytes);
 
-                    iconTexture = iconWWW.texture;
+                        iconTexture = iconWWW.texture;
+                    } else {
+                        iconTexture = UIController.Instance.notLoadedTexture;
+                    }
+                    iconWWW.Dispose();
                 }
             } else if (File.Exists(iconFilePath) && File.ReadAllBytes(iconFilePath).Count() > 0) {
                 iconTexture.LoadImage(File.ReadAllBytes(iconFilePath));

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace UnityEngine
 {
-    public class WWW : CustomYieldInstruction
+    public class WWW : CustomYieldInstruction, IDisposable
     {
         static readonly HttpClient client = new HttpClient();
         readonly Task request;
@@ -34,6 +34,9 @@ namespace UnityEngine
         }
 
         public WWW(string url) : this(url, null, null) { }
+
+        // Lets go of the answer's bytes.
+        public void Dispose() => bytes = new byte[0];
 
         // A GET when postData is null, else a POST.
         public WWW(string url, byte[] postData, Dictionary<string, string> headers)
