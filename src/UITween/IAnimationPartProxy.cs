@@ -1,6 +1,6 @@
 namespace UITween
 {
-    public interface IAniamtionPartProxy
+    public interface IAnimationPartProxy
     {
         bool IsObjectOpened();
 
@@ -10,7 +10,7 @@ namespace UITween
         /// </summary>
         void ChangeStatus();
 
-        void SetAniamtioDuration(float duration);
+        void SetAnimationDuration(float duration);
         float GetAnimationDuration();
     }
 }
