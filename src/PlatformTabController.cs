@@ -40,19 +40,19 @@ public class PlatformTabController : MonoBehaviour
 
         // get number of platformtypes
         List<PlatformType> platformTypes = new List<PlatformType>();
-        List<AppPlatformItem> appPltformItems = new List<AppPlatformItem>();
+        List<AppPlatformItem> appPlatformItems = new List<AppPlatformItem>();
 
         // With no AppController, the list stays empty and the screen shows "You have no apps yet".
         if (AppController.Instance != null)
         {
-            appPltformItems = AppController.Instance.appPlatformItems;
+            appPlatformItems = AppController.Instance.appPlatformItems;
         }
 
-        for (int i = 0; i < appPltformItems.Count; i++)
+        for (int i = 0; i < appPlatformItems.Count; i++)
         {
-            if (!platformTypes.Contains(appPltformItems[i].platformObject))
+            if (!platformTypes.Contains(appPlatformItems[i].platformObject))
             {
-                platformTypes.Add(appPltformItems[i].platformObject);
+                platformTypes.Add(appPlatformItems[i].platformObject);
             }
         }
 
