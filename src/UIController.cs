@@ -61,13 +61,13 @@ public class UIController : MonoBehaviour {
             List<AppClasses.PlatformType> platforms = PlatformTabController.Instance.GetActiveTab().Platforms;
 
             if (platforms.Contains(appPlatformItem.platformObject)) {
-                GameObject aux = Instantiate(prefabAppGridItem);
-                aux.transform.SetParent(appGridContent.transform);
-                aux.transform.localScale = Vector3.one;
+                GameObject appGridItem = Instantiate(prefabAppGridItem);
+                appGridItem.transform.SetParent(appGridContent.transform);
+                appGridItem.transform.localScale = Vector3.one;
 
-                aux.GetComponent<AppGridItem>().Initialise(appPlatformItem);
+                appGridItem.GetComponent<AppGridItem>().Initialise(appPlatformItem);
 
-                appGridItems.Add(aux);
+                appGridItems.Add(appGridItem);
             }
         }
     }
