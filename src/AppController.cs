@@ -154,14 +154,14 @@ public class AppController : MonoBehaviour
             }
         }
 
-        JSONNode jsonResponse = JSON.Parse(responseText.ToString());
+        JSONNode jsonResponse = JSON.Parse(responseText);
         ClearPlatformTypes();
 
         foreach (JSONNode platformTypeJsonData in jsonResponse.Children) {
             AppClasses.PlatformType newPlatformType = JsonUtility.FromJson<AppClasses.PlatformType>(platformTypeJsonData.ToString());
 
-            string id = (string) platformTypeJsonData.AsObject["id"];
-            string iconUrl = (string) platformTypeJsonData.AsObject["icon_url"];
+            string id = platformTypeJsonData.AsObject["id"];
+            string iconUrl = platformTypeJsonData.AsObject["icon_url"];
 
             // Find or create directory for platform
             string platformDirectory = Path.Combine(platformsDirectory, id);
@@ -176,7 +176,7 @@ public class AppController : MonoBehaviour
 
             // Add icon
             Texture2D iconTexture = new Texture2D(2, 2);
-            string platformTypeLastUpdated = (string) platformTypeJsonData.AsObject["date_updated"];
+            string platformTypeLastUpdated = platformTypeJsonData.AsObject["date_updated"];
             if (!emptyResponse && string.Compare(platformTypeLastUpdated, platformTypesLastUpdated) == 1) {
                 if (iconUrl != null)
                 {
@@ -275,7 +275,7 @@ public class AppController : MonoBehaviour
             }
         }
         
-        JSONNode jsonResponse = JSON.Parse(responseText.ToString());
+        JSONNode jsonResponse = JSON.Parse(responseText);
 
         //first clear app list
         ClearApps();
@@ -286,8 +286,8 @@ public class AppController : MonoBehaviour
 
             AppClasses.App newApp = JsonUtility.FromJson<AppClasses.App>(appJsonData.ToString());
 
-            string id = (string) appJsonData.AsObject["app"];
-            string iconUrl = (string) appJsonData.AsObject["icon_url"];
+            string id = appJsonData.AsObject["app"];
+            string iconUrl = appJsonData.AsObject["icon_url"];
 
             // Find or create directory for app
             string appDirectory = Path.Combine(appsDirectory, id);
@@ -305,7 +305,7 @@ public class AppController : MonoBehaviour
 
             // Add icon
             Texture2D iconTexture = new Texture2D(2, 2);
-            string appLastUpdated = (string) appJsonData.AsObject["date_updated"];
+            string appLastUpdated = appJsonData.AsObject["date_updated"];
             if (!emptyResponse && string.Compare(appLastUpdated, appsLastUpdated) == 1) {
                 if (iconUrl != null)
                 {
@@ -403,7 +403,7 @@ public class AppController : MonoBehaviour
         }
         
 
-        JSONNode jsonResponse = JSON.Parse(responseText.ToString());
+        JSONNode jsonResponse = JSON.Parse(responseText);
         //clear the app-architecture list 
         ClearAppPlatformItems();
         
